@@ -9,6 +9,9 @@ namespace GardeVel.Silhouette2027CN.Installer
     /// </summary>
     internal static class OnlineActivationReceipt
     {
+        /// <summary>The product that an activation request names and its reply must name.</summary>
+        internal const string Product = "silhouette-2027-cn-installer";
+
         /// <summary>
         /// Returns null for a missing key or a non-string value, so the equality checks below fail
         /// instead of throwing.
@@ -46,7 +49,7 @@ namespace GardeVel.Silhouette2027CN.Installer
             // The reply must name this product, the key that was sent and this machine, so a valid
             // reply issued for another request is refused.
             if (Field(response, "status") != "success" ||
-                Field(data, "product") != "silhouette-2027-cn-installer" ||
+                Field(data, "product") != Product ||
                 Field(data, "license_id") != key ||
                 Field(data, "machine") != machine ||
                 string.IsNullOrWhiteSpace(signature))
