@@ -6,13 +6,14 @@
 set -e
 dir="$(mkdir -p "$1/resources/python" && cd "$1" && pwd)"
 touch "$dir/Silhouette.exe" "$dir/resources/nodes.yaml" "$dir/resources/python/python.exe"
+version="${2:-2027.0}"
 machine="${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine/software/microsoft"
-record="$machine/windows/currentversion/uninstall/silhouette ${2:-2027.0}"
+record="$machine/windows/currentversion/uninstall/silhouette $version"
 mkdir -p "$record" "$machine/cryptography"
 cat > "$record/values.xml" <<XML
 <values>
 <value name="InstallLocation" type="string">$dir</value>
-<value name="DisplayVersion" type="string">${2:-2027.0}</value>
+<value name="DisplayVersion" type="string">$version</value>
 </values>
 XML
 guid="$machine/cryptography/values.xml"
